@@ -1,0 +1,1 @@
+console.log('main 1.1.0');
