@@ -73,10 +73,11 @@ public class UpdaterTests : IDisposable
         {
             string full = Path.Combine(feedDir, "pkg", version, p);
             Directory.CreateDirectory(Path.GetDirectoryName(full));
-            File.WriteAllText(full, "new " + p);
+            byte[] body = Encoding.UTF8.GetBytes("new " + p);
+            File.WriteAllBytes(full, body);
             using (MD5 md5 = MD5.Create())
-                files.Add(new RemoteFile { Path = p, Size = new FileInfo(full).Length,
-                    Md5 = BitConverter.ToString(md5.ComputeHash(File.ReadAllBytes(full))).Replace("-", "").ToLowerInvariant() });
+                files.Add(new RemoteFile { Path = p, Size = body.Length,
+                    Md5 = BitConverter.ToString(md5.ComputeHash(body)).Replace("-", "").ToLowerInvariant() });
         }
         File.WriteAllText(Path.Combine(feedDir, "latest.json"), "{\"version\": \"" + version + "\", \"files\": [" +
             string.Join(",", files.Select(f => "{\"path\": \"" + f.Path + "\", \"size\": " + f.Size + ", \"md5\": \"" + f.Md5 + "\"}")) + "]}");
