@@ -201,7 +201,9 @@ class UpdateForm : Form
     private PackageInfo FetchLatest()
     {
         string url = opt.Feed + "/latest.json?t=" + DateTime.Now.Ticks;
-        string json = GetString(url, 8000);
+        string json;
+        try { json = GetString(url, 8000); }
+        catch (WebException) { return null; }   // 离线/feed 不可达：按当前版本启动
         if (string.IsNullOrEmpty(json)) return null;
         PackageInfo p = new PackageInfo();
         p.Version = JsonString(json, "version");
@@ -213,7 +215,7 @@ class UpdateForm : Form
         if (fIdx < 0) return null;
         int arrStart = json.IndexOf('[', fIdx);
         if (arrStart < 0) return null;
-        int arrEnd = json.IndexOf(']', arrStart);
+        int arrEnd = IndexOutsideString(json, ']', arrStart);
         if (arrEnd < 0 || arrEnd <= arrStart) return null;
         string body = json.Substring(arrStart + 1, arrEnd - arrStart - 1);
 
@@ -222,7 +224,7 @@ class UpdateForm : Form
         {
             int oOpen = body.IndexOf('{', pos);
             if (oOpen < 0) break;
-            int oClose = body.IndexOf('}', oOpen);
+            int oClose = IndexOutsideString(body, '}', oOpen);
             if (oClose < 0) break;
             string obj = body.Substring(oOpen, oClose - oOpen + 1);
             pos = oClose + 1;
@@ -374,7 +376,7 @@ class UpdateForm : Form
     // 目录文件式安装：逐文件替换（换位）+ 任意步失败全量回滚
     private void InstallByFiles(List<RemoteFile> files, string version)
     {
-        string resDir = Path.Combine(opt.InstallDir, "resources");
+        string resDir = Path.GetFullPath(Path.Combine(opt.InstallDir, "resources"));
         long totalBytes = 0;
         foreach (RemoteFile f in files) totalBytes += Math.Max(0, f.Size);
         string tempDir = Path.Combine(Path.GetTempPath(), "lb-update-files-" + Guid.NewGuid().ToString("N"));
@@ -390,11 +392,14 @@ class UpdateForm : Form
             {
                 idx++;
                 string rel = f.Path.Replace('/', '\\').TrimStart('\\');
-                string dest = Path.Combine(resDir, rel);
+                string dest = Path.GetFullPath(Path.Combine(resDir, rel));
+                // 带盘符的绝对路径会让 Path.Combine 丢掉 resources/：目标必须留在 resources/ 里
+                if (!dest.StartsWith(resDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    throw new Exception("文件路径超出安装目录：" + f.Path);
                 string tmpFile = Path.Combine(tempDir, idx + ".part");
 
                 DownloadFile(f, tmpFile, doneBytes, totalBytes, idx, files.Count, version);
-                SetState("正在校验文件", "(" + idx + "/" + files.Count + ") " + f.Path, 88);
+                SetState("正在校验文件", "(" + idx + "/" + files.Count + ") " + f.Path, GetPercent());
                 // 下载校验：md5 或大小验不上时终止安装（别换下去再告诉用户失败）
                 if (!string.IsNullOrEmpty(f.Md5))
                 {
@@ -414,7 +419,7 @@ class UpdateForm : Form
                 doneBytes += Math.Max(0, f.Size);
 
                 SetState("正在安装更新", "(" + idx + "/" + files.Count + ") " + f.Path,
-                    88 + (totalBytes > 0 ? (double)doneBytes / totalBytes * 9 : 0));
+                    4 + (totalBytes > 0 ? (double)doneBytes / totalBytes * 84 : 0));
             }
 
             // 最后才写 version.json：写完才算大版本切换完成
@@ -643,6 +648,18 @@ class UpdateForm : Form
         int q2 = json.IndexOf('"', q1 + 1);
         if (q2 < 0) return "";
         return json.Substring(q1 + 1, q2 - q1 - 1);
+    }
+
+    // 从 from 起找字符 c，跳过引号内（路径里的 ] 或 } 不算结构符）
+    private static int IndexOutsideString(string s, char c, int from)
+    {
+        bool inStr = false;
+        for (int i = from; i < s.Length; i++)
+        {
+            if (s[i] == '"') inStr = !inStr;
+            else if (!inStr && s[i] == c) return i;
+        }
+        return -1;
     }
 
     private static string JsonNumber(string json, string key)

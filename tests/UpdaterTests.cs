@@ -126,7 +126,7 @@ public class UpdaterTests : IDisposable
     [Fact]
     public void Update_InstallsKeptFilesAndRestartsMainProgram()
     {
-        string odd = "lib/插件 资源/’【说明】.txt";
+        string odd = "lib/插件 资源/’【说明】[1].txt";
         Publish("2.0.0", "app/main.js", odd, "lib/update-splash.exe", "lib/auth.lic", "lib/transport-pubkey.pem",
             "../evil.txt", "lib/logs/a.txt", "lib/x.log", "lib/ops_accounts.json", "lib/ops_cache/c.bin");
         Directory.CreateDirectory(Path.Combine(resDir, "app"));
@@ -136,25 +136,28 @@ public class UpdaterTests : IDisposable
         RunUpdater("--current", "1.0.0");
 
         Assert.Equal(new[] { "/latest.json", failOnce, failOnce,
-            "/pkg/2.0.0/lib/%E6%8F%92%E4%BB%B6%20%E8%B5%84%E6%BA%90/%E2%80%99%E3%80%90%E8%AF%B4%E6%98%8E%E3%80%91.txt" }, requests);
+            "/pkg/2.0.0/lib/%E6%8F%92%E4%BB%B6%20%E8%B5%84%E6%BA%90/%E2%80%99%E3%80%90%E8%AF%B4%E6%98%8E%E3%80%91%5B1%5D.txt" }, requests);
         Assert.Equal(new[] { "resources/app/main.js", "resources/" + odd, "resources/version.json" }, Files(installDir));
         Assert.Equal("new app/main.js", File.ReadAllText(Path.Combine(resDir, "app", "main.js")));
         Assert.Equal("new " + odd, File.ReadAllText(Path.Combine(resDir, odd)));
         Assert.Contains("\"version\": \"2.0.0\"", File.ReadAllText(Path.Combine(resDir, "version.json")));
     }
 
-    [Fact]
-    public void NothingToDo_StopsMainProgramAndItsHelpersThenRestartsIt()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void NothingToDo_StopsMainProgramAndItsHelpersThenRestartsIt(bool offline)
     {
         Publish("2.0.0", "app/main.js");
         File.WriteAllText(Path.Combine(resDir, "version.json"), "old");
         Process main = StartSleep(Path.Combine(Dir("run"), "mainapp"));
         Process inside = StartSleep(Path.Combine(resDir, "forwarder"));
         Process outside = StartSleep(Path.Combine(Dir("other"), "forwarder"));
+        if (offline) listener.Close();
 
         RunUpdater("--current", "2.0.0", "--pid", main.Id.ToString());
 
-        Assert.Equal(new[] { "/latest.json" }, requests);
+        Assert.Equal(offline ? new string[0] : new[] { "/latest.json" }, requests);
         Assert.Equal(new[] { "resources/forwarder", "resources/version.json" }, Files(installDir));
         Assert.Equal("old", File.ReadAllText(Path.Combine(resDir, "version.json")));
         Assert.True(main.WaitForExit(5000), "the main program still runs");
