@@ -230,7 +230,7 @@ class UpdateForm : Form
             RemoteFile rf = new RemoteFile();
             rf.Path = JsonString(obj, "path");
             rf.Md5  = JsonString(obj, "md5");
-            long sz = 0; long.TryParse(JsonNumber(obj, "size"), out sz); rf.Size = sz;
+            long.TryParse(JsonNumber(obj, "size"), out rf.Size);
             if (!string.IsNullOrEmpty(rf.Path)) p.Files.Add(rf);
         }
         if (p.Files.Count <= 0) return null;
