@@ -311,7 +311,7 @@ class UpdateForm : Form
                 lastErr = e;
                 if (attempt >= 3) break;
                 SetState("正在重试下载", f.Path + "（第 " + (attempt + 1) + " 次）",
-                    4 + (totalBytes > 0 ? (double)baseDone / totalBytes * 84 : 0));
+                    BytesPercent(baseDone, totalBytes));
                 Thread.Sleep(1000 * attempt);
             }
         }
@@ -342,10 +342,8 @@ class UpdateForm : Form
                 {
                     lastTick = now;
                     long doneTotal = baseDone + doneInFile;
-                    double pct = 4;
-                    if (totalBytes > 0) pct = 4 + (double)doneTotal / totalBytes * 84;
                     SetState("正在下载更新", "(" + index + "/" + count + ") " + f.Path +
-                        "　" + FormatMb(doneTotal) + " / " + FormatMb(totalBytes), pct);
+                        "　" + FormatMb(doneTotal) + " / " + FormatMb(totalBytes), BytesPercent(doneTotal, totalBytes));
                 }
             }
             fs.Flush();
@@ -418,7 +416,7 @@ class UpdateForm : Form
                 doneBytes += Math.Max(0, f.Size);
 
                 SetState("正在安装更新", "(" + idx + "/" + files.Count + ") " + f.Path,
-                    4 + (totalBytes > 0 ? (double)doneBytes / totalBytes * 84 : 0));
+                    BytesPercent(doneBytes, totalBytes));
             }
 
             // 最后才写 version.json：写完才算大版本切换完成
@@ -602,6 +600,12 @@ class UpdateForm : Form
         }
         allowClose = true;
         try { BeginInvoke(new Action(Close)); } catch {}
+    }
+
+    // 下载与安装共用一条进度刻度：4% 起，全部字节完成到 88%
+    private static double BytesPercent(long done, long total)
+    {
+        return 4 + (total > 0 ? (double)done / total * 84 : 0);
     }
 
     private static string FormatMb(long bytes)
